@@ -1,0 +1,20 @@
+using NugetConfig;
+
+var directory_argument = new Argument<string>("directory") { Description = "The directory to create the override config for", DefaultValueFactory = _ => Directory.GetCurrentDirectory() };
+var rc = new RootCommand("Merges repo nuget.config with user-level NuGet credentials and env-var URL overrides into build/obj/nuget.override.config") { directory_argument };
+
+rc.SetAction(result =>
+{
+  var directory = result.GetValue(directory_argument)!;
+
+  if (!Directory.Exists(directory))
+  {
+    Console.Error.WriteLine($"Directory '{directory}' does not exist.");
+    Environment.ExitCode = 1;
+    return;
+  }
+
+  NugetConfigMerger.MergeConfig(directory);
+});
+
+return rc.Parse(args).Invoke();
