@@ -1,3 +1,7 @@
+#!/usr/bin/env dotnet
+#:package System.CommandLine@2.0.15
+#:include nuget_config.lib.cs
+using System.CommandLine;
 using NugetConfig;
 
 var directory_argument = new Argument<string>("directory") { Description = "The directory to create the override config for", DefaultValueFactory = _ => Directory.GetCurrentDirectory() };
