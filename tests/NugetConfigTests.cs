@@ -142,6 +142,23 @@ public sealed class ProgramTests(BuiltProgram program) : IClassFixture<BuiltProg
   }
 
   [Fact]
+  public void RefusesBadInput()
+  {
+    // No such directory, no repo root above the folder, a repo root without nuget.config
+    var bare = Directory.CreateDirectory(Path.Combine(temp, "bare")).FullName;
+    Directory.CreateDirectory(Path.Combine(Repo, ".git"));
+
+    foreach (var (directory, message) in new[] { (Path.Combine(temp, "missing"), "does not exist."), (bare, "Could not find repo root"), (Repo, "No nuget.config found at") })
+    {
+      var (code, _, error) = RunTool(temp, [], directory);
+
+      Assert.Equal(1, code);
+      Assert.Contains(message, error);
+      Assert.False(Directory.Exists(Path.Combine(directory, "build")));
+    }
+  }
+
+  [Fact]
   public void PrintsUsageAndRejectsASecondArgument()
   {
     var (code, output, _) = RunTool(temp, [], "--help");

@@ -21,4 +21,5 @@ rc.SetAction(result =>
   NugetConfigMerger.MergeConfig(directory);
 });
 
-return rc.Parse(args).Invoke();
+// A refusal sets Environment.ExitCode; a parse error keeps its own code
+return rc.Parse(args).Invoke() switch { 0 => Environment.ExitCode, var code => code };
