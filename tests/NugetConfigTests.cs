@@ -6,12 +6,12 @@ namespace NugetConfig.Tests;
 // Builds the program once, as its users build it, for the tests that start it
 public sealed class BuiltProgram : IDisposable
 {
-  public string Directory { get; } = System.IO.Directory.CreateTempSubdirectory("nuget_config_build").FullName;
+  public string OutputDirectory { get; } = Directory.CreateTempSubdirectory("nuget_config_build").FullName;
 
   public BuiltProgram()
   {
     var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
-    var (code, output, _) = Run(root, [], "build", Path.Combine(root, "src", "build", "fbuild", "nuget_config.cs"), "-o", Directory);
+    var (code, output, _) = Run(root, [], "build", Path.Combine(root, "src", "build", "fbuild", "nuget_config.cs"), "-o", OutputDirectory);
     Assert.True(code == 0, output);
   }
 
@@ -33,7 +33,7 @@ public sealed class BuiltProgram : IDisposable
     return (process.ExitCode, output, error.Result);
   }
 
-  public void Dispose() => System.IO.Directory.Delete(Directory, true);
+  public void Dispose() => Directory.Delete(OutputDirectory, true);
 }
 
 public sealed class ProgramTests(BuiltProgram program) : IClassFixture<BuiltProgram>, IDisposable
@@ -50,7 +50,7 @@ public sealed class ProgramTests(BuiltProgram program) : IClassFixture<BuiltProg
   (int code, string output, string error) RunTool(string working_directory, Dictionary<string, string> variables, params string[] args)
   {
     variables["HOME"] = Home;
-    return BuiltProgram.Run(working_directory, variables, [Path.Combine(program.Directory, "nuget_config.dll"), .. args]);
+    return BuiltProgram.Run(working_directory, variables, [Path.Combine(program.OutputDirectory, "nuget_config.dll"), .. args]);
   }
 
   void WriteRepo(string settings, bool git = true)
