@@ -5,9 +5,9 @@ using System.CommandLine;
 using NugetConfig;
 
 var directory_argument = new Argument<string>("directory") { Description = "The directory to create the override config for", DefaultValueFactory = _ => Directory.GetCurrentDirectory() };
-var rc = new RootCommand("Merges repo nuget.config with user-level NuGet credentials and env-var URL overrides into build/obj/nuget.override.config") { directory_argument };
+var root_command = new RootCommand("Merges repo nuget.config with user-level NuGet credentials and env-var URL overrides into build/obj/nuget.override.config") { directory_argument };
 
-rc.SetAction(result =>
+root_command.SetAction(result =>
 {
   var directory = result.GetValue(directory_argument)!;
 
@@ -22,4 +22,4 @@ rc.SetAction(result =>
 });
 
 // A refusal sets Environment.ExitCode; a parse error keeps its own code
-return rc.Parse(args).Invoke() switch { 0 => Environment.ExitCode, var code => code };
+return root_command.Parse(args).Invoke() switch { 0 => Environment.ExitCode, var code => code };
